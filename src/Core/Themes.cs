@@ -37,16 +37,19 @@ public static class Themes
         catch (Exception) { return false; }
     }
 
+    /// <summary>The window background and text colours, which MenuWindow paints itself with too.</summary>
+    public static Color Background(bool dark) => dark ? Color.FromRgb(0x2B, 0x2B, 0x2E) : Color.FromRgb(0xF7, 0xF7, 0xF8);
+    public static Color Text(bool dark) => dark ? Colors.White : Color.FromRgb(0x1C, 0x1C, 0x1E);
+
     /// <summary>
-    /// The same background and text colours as MenuWindow. The TabControl and CheckBox styles are
-    /// needed because their stock styles set their own text colour, which would stop the window's
-    /// from reaching the settings and About pages.
+    /// The TabControl and CheckBox styles are needed because their stock styles set their own text
+    /// colour, which would stop the window's from reaching the settings and About pages.
     /// </summary>
     public static void Apply(ThemeChoice choice)
     {
         var dark = IsDark(choice);
-        var background = new SolidColorBrush(dark ? Color.FromRgb(0x2B, 0x2B, 0x2E) : Color.FromRgb(0xF7, 0xF7, 0xF8));
-        var text = new SolidColorBrush(dark ? Colors.White : Color.FromRgb(0x1C, 0x1C, 0x1E));
+        var background = new SolidColorBrush(Background(dark));
+        var text = new SolidColorBrush(Text(dark));
         foreach (var type in new[] { typeof(BreathWindow), typeof(SettingsWindow), typeof(TabControl), typeof(CheckBox) })
         {
             var style = new Style(type);

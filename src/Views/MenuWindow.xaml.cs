@@ -61,13 +61,11 @@ public partial class MenuWindow
     {
         var dark = Themes.IsDark(_model.Theme);
         var glow = Skins.Glow(_model.Skin);
-        Frame.Background = new SolidColorBrush(dark
-            ? Color.FromRgb(0x2B, 0x2B, 0x2E)
-            : Color.FromRgb(0xF7, 0xF7, 0xF8));
+        Frame.Background = new SolidColorBrush(Themes.Background(dark));
         Frame.BorderBrush = new SolidColorBrush(dark
             ? Color.FromArgb(64, 255, 255, 255)
             : Color.FromArgb(38, 0, 0, 0));
-        Foreground = new SolidColorBrush(dark ? Colors.White : Color.FromRgb(0x1C, 0x1C, 0x1E));
+        Foreground = new SolidColorBrush(Themes.Text(dark));
         StatusCard.Background = new SolidColorBrush(Skins.WithAlpha(glow, 0.09));
 
         TitleText.Text = Lang.S("一口", "Yikou");
