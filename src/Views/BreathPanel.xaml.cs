@@ -130,11 +130,12 @@ public sealed class RisingLines : FrameworkElement
 
     protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (!IsMouseCaptured)
+        // A press whose capture went early, for example on a switch of windows, still holds
+        // _pausedAt; OnLostMouseCapture then ends it here.
+        if (!IsMouseCaptured && _pausedAt is null)
         {
             return;
         }
-        ReleaseMouseCapture();
         var period = _blockHeight + Spacing;
         var shown = Shown(BreathModel.Now, period);
         if (period > 1)
@@ -151,6 +152,15 @@ public sealed class RisingLines : FrameworkElement
         }
         _pausedAt = null;
         _drag = 0;
+        ReleaseMouseCapture();
+    }
+
+    protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+    {
+        if (_pausedAt is not null)
+        {
+            OnMouseLeftButtonUp(null!);
+        }
     }
 
     private void DrawColumn(DrawingContext graphics, double top)
