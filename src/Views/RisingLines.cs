@@ -167,7 +167,7 @@ public sealed class RisingLines : FrameworkElement
     {
         // Rows begin a fixed 62 units plus Spacing below top, and Layout counts the same amount in
         // _blockHeight, so the two copies stay exactly one period apart.
-        var y = top + Math.Max(0, 62) + Spacing;
+        var y = top + 62 + Spacing;
         foreach (var row in _rows)
         {
             // Drawing stops at the first row below the control; rows wholly above it are skipped.
@@ -238,7 +238,7 @@ public sealed class RisingLines : FrameworkElement
                  from line in Split(sentence, limit)
                  select Format(line, width)).ToList();
         var height = _rows.Sum(row => row.Height) + Spacing * Math.Max(0, _rows.Count - 1);
-        _blockHeight = Math.Max(0, 62) + Spacing + height;
+        _blockHeight = 62 + Spacing + height;
     }
 
     private FormattedText Format(string text, double maxWidth)
