@@ -175,8 +175,8 @@ public sealed class BreathSphere : FrameworkElement
         // The echo offset grows from 1 to 3.5 units with fill, so the outline thickens as the
         // sphere swells.
         var stroke = 1 + 2.5 * sample.Fill;
-        var eco = Skins.WithAlpha(glow, (0.45 + 0.45 * sample.Fill) * 0.35);
-        var back = Text(eco, dpi);
+        var echo = Skins.WithAlpha(glow, (0.45 + 0.45 * sample.Fill) * 0.35);
+        var back = Text(echo, dpi);
         var origin = new Point((Design - back.Width) / 2, (Design - back.Height) / 2);
         // Eight copies, 45° apart, offset around the white word, fake a glow outline around it.
         for (var direction = 0; direction < 8; direction++)
