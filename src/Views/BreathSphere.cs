@@ -92,10 +92,10 @@ public sealed class BreathSphere : FrameworkElement
     {
         // Example: now = 17 gives phase 7, which is exhaling with elapsed 3 of 6. now = 13.5 gives
         // phase 3.5, which is inhaling with elapsed 3.5 of 4.
-        var phase = now % 10;
-        var inhaling = phase < 4;
-        var elapsed = inhaling ? phase : phase - 4;
-        return Sample(now, now - elapsed, inhaling ? 4 : 6, inhaling);
+        var phase = now % (BreathModel.InhaleSeconds + BreathModel.ExhaleSeconds);
+        var inhaling = phase < BreathModel.InhaleSeconds;
+        var elapsed = inhaling ? phase : phase - BreathModel.InhaleSeconds;
+        return Sample(now, now - elapsed, inhaling ? BreathModel.InhaleSeconds : BreathModel.ExhaleSeconds, inhaling);
     }
 
     /// <summary>单个粒子的径向进度 0–1；lag 让粒子慢半拍，最后 0.55s 内归位到终点。</summary>
