@@ -175,8 +175,7 @@ public partial class SettingsWindow : Window
             };
             // Each well's handler sets its own skin. The model then raises Changed, and Refresh
             // rebuilds this row with the ring on the new choice.
-            BreathSkin chosen = skin;
-            well.MouseLeftButtonUp += (_, _) => _model.SetSkin(chosen);
+            well.MouseLeftButtonUp += (_, _) => _model.SetSkin(skin);
             SkinRow.Children.Add(well);
         }
     }
